@@ -1,0 +1,8 @@
+using System;
+
+namespace Obrotro.Euem.Sems.Library
+{
+	internal class SemsSessionTerminationNotificationEventArgs : EventArgs
+	{
+	}
+}

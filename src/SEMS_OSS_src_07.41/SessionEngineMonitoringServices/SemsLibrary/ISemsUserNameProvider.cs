@@ -1,0 +1,7 @@
+namespace Obrotro.Euem.Sems.Library
+{
+	interface ISemsUserNameProvider
+	{
+		string GetUserName(uint sessionId);
+	}
+}

@@ -1,0 +1,9 @@
+namespace Obrotro.Euem.Sems.Library
+{
+	internal enum ProductType
+	{
+		Unknown,
+		XenApp,
+		XenDesktop
+	}
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace Obrotro.Euem.Sems.Library
+{
+    internal interface IExternalPathMapping {
+        String GetDeviceForDriveLetter (char drive);
+    }
+}
