@@ -25,6 +25,7 @@ namespace Obrotro.Euem.Sems.Library
         public SemsSessionInformation(uint sessionId, string userName, ISemsObjectFactory factory, ISessionManager sessionManager)
         {
             this.sessionActivity = factory.CreateSessionActivity();
+            this.sessionActivity.SessionDisconnectionEventHandler += sessionDisconnectHandler;
             this.sessionActivity.SessionTerminationEventHandler += sessionTerminateHandler;
 
             this.sessionId = sessionId;

@@ -528,7 +528,7 @@ namespace Obrotro.Euem.Sems.Library
             if (0 > unresponsiveState || 3 <= unresponsiveState)
                 throw new ArgumentOutOfRangeException("unresponsiveState");
             SemsUnresponsiveApplicationEventArgs.UnresponsiveState state = (SemsUnresponsiveApplicationEventArgs.UnresponsiveState)unresponsiveState;
-            if (SemsUnresponsiveApplicationEventArgs.UnresponsiveState.Cleared != state && null == windowTitle)
+            if (SemsUnresponsiveApplicationEventArgs.UnresponsiveState.Unblocked != state && null == windowTitle)
                throw new ArgumentNullException("windowTitle");
             
             IList<string> executionPathList = this.processNotification.GetProcessExecutionPaths(processId);
