@@ -97,7 +97,7 @@ namespace Obrotro.Euem.Sems.Library
         {
             //this function is intended to update only the callback interface and other dependent properties whose value needs to be updated upon receiving the callback notification from monitored app.
             //ideally 1+ metric should be directly reported (bypass smc visa and mcs layers) to the sems since monitored application may not be always be "registered" at SMC.
-            var details = performanceMetricsInstance as PerformanceMetricsReceiver;
+            var details = typeof(PerformanceMetricsReceiver).IsInstanceOfType(performanceMetricsInstance) ? (PerformanceMetricsReceiver)performanceMetricsInstance : null;
             if (details != null)
             {
                 details.SetCallback(callback);

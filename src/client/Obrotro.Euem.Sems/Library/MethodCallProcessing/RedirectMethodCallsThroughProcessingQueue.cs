@@ -46,7 +46,7 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
             var result = null as Object;
 
             var methodDeclaringType = mci.MethodBase.DeclaringType;
-            var methodQueuable = (methodDeclaringType == queueType);
+            var methodQueuable = (methodDeclaringType == queueType) || Array.IndexOf(typeof(T).GetInterfaceMap(queueType).TargetMethods, mci.MethodBase) >= 0;
 
             trace.WriteLine(
                 SemsTraceComponent.MethodRedirection, SemsTraceMetric.NotMetricRelated, 
