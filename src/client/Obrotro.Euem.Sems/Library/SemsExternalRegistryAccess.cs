@@ -13,8 +13,9 @@ namespace Obrotro.Euem.Sems.Library
         public RegistryKey OpenHklmRegistry(string hklmSubkey)
         {
             // Mono shares one handle between open keys of the same name and access, so closing one closes the other
-            // (SemsLog closes the key that RegistryAccess keeps open); each key is therefore opened under a name of its
-            // own, with trailing separators that Mono counts in the name but not in the folder the key stands for.
+            // (SemsLog closes its key at each start, which would close the key RegistryAccess keeps open); each key is
+            // therefore opened under a name of its own: Mono counts trailing separators in a key's name, and the key
+            // still stands for the same folder, read afresh when it is opened.
             return Registry.LocalMachine.OpenSubKey(hklmSubkey + new string('\\', Interlocked.Increment(ref keysOpened)));
         }
     }
