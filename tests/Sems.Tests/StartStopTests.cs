@@ -37,16 +37,16 @@ namespace Obrotro.Euem.Sems.Tests
         [Fact]
         public void StopDisposesThePluginsUnregistersTheComObjectAndResetsTheRunningEvent()
         {
-            SemsHost host = SemsHost.Start();
-            host.Controller.Stop();
+            using (SemsHost host = SemsHost.Start())
+            {
+                host.Controller.Stop();
 
-            Assert.Equal(1, RecordingPlugin.Disposed);
-            Assert.Equal(LogId.SemsStoppedSuccessfully, SemsHost.Logged()[1]);
-            COMException e = Assert.Throws<COMException>(() => SemsHost.Service);
-            Assert.Equal(ComClassFactoryRegistration.ClassNotRegistered, e.ErrorCode);
-            Assert.False(EventWaitHandle.OpenExisting(SemsController.RunningEventName).WaitOne(0));
-            host.Controller.Dispose();
-            host.Factory.Dispose();
+                Assert.Equal(1, RecordingPlugin.Disposed);
+                Assert.Equal(LogId.SemsStoppedSuccessfully, SemsHost.Logged()[1]);
+                COMException e = Assert.Throws<COMException>(() => SemsHost.Service);
+                Assert.Equal(ComClassFactoryRegistration.ClassNotRegistered, e.ErrorCode);
+                Assert.False(EventWaitHandle.OpenExisting(SemsController.RunningEventName).WaitOne(0));
+            }
         }
 
         [Fact]
