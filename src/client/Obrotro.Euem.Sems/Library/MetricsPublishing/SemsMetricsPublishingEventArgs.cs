@@ -113,7 +113,9 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
                 this.GetType().Name, this.sessionId, this.semsSessionId, this.timestamp);
             foreach (KeyValuePair<string, object> parameter in this.parameters)
             {
-                sb.AppendFormat(CultureInfo.InvariantCulture, ", {0}={1}", parameter.Key, parameter.Value);
+                IList<string> items = parameter.Value as IList<string>;
+                sb.AppendFormat(CultureInfo.InvariantCulture, ", {0}={1}", parameter.Key,
+                    items != null ? string.Join("; ", items) : parameter.Value);
             }
             return sb.ToString();
         }
