@@ -31,13 +31,22 @@ namespace Obrotro.Euem.Sems.Tests
                 tree.DeregisterForAllNewChildProcessNotification(10);
                 tree.AddProcess(4, 1, "child after deregistering");
 
+                tree.AddProcess(11, 0, "launcher");
+                tree.AddProcess(12, 11, "dead parent");
+                tree.AddProcess(13, 12, "dead child");
+                tree.AddProcess(14, 12, "surviving sibling");
+                tree.ProcessDied(12);
+                tree.ProcessDied(13);
+                tree.RegisterForNewChildProcessNotification(40, 11, handler);
+                tree.AddProcess(15, 14, "sibling's child");
+
                 tree.FutureRegistrationTimeoutMs = 0;
                 tree.RegisterForNewChildProcessNotification(30, 7, handler);
                 Thread.Sleep(20);
                 tree.AddProcess(7, 0, "too late");
                 tree.AddProcess(8, 7, "too late's child");
 
-                Assert.Equal(new[] { Tuple.Create(10u, 2u), Tuple.Create(10u, 3u), Tuple.Create(20u, 6u) }, notified);
+                Assert.Equal(new[] { Tuple.Create(10u, 2u), Tuple.Create(10u, 3u), Tuple.Create(20u, 6u), Tuple.Create(40u, 14u), Tuple.Create(40u, 15u) }, notified);
             }
         }
 

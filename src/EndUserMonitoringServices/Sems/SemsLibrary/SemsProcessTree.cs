@@ -217,9 +217,9 @@ namespace Obrotro.Euem.Sems.Library
 
                 currentProcessNode.VisitAllChildren(delegate(ProcessTreeNode childProcessNode) 
                 { 
+                    childProcessNode.toBeNotified = true;
                     if (childProcessNode.processId != null)
                     {
-                        childProcessNode.toBeNotified = true;
                         if (!object.ReferenceEquals(childProcessNode, currentProcessNode))
                         {
                             newChildEventHandler(this, new SemsNewChildProcessEventArgs(cookie, childProcessNode.processId.Value));                      
@@ -416,10 +416,10 @@ namespace Obrotro.Euem.Sems.Library
                     while (parentNode != null)
                     {
                         parentNode.directChildren.Remove(childNode);
-                        if (parentNode.processId != null)
+                        if (parentNode.processId != null || parentNode.HasChildren)
                         {
                             // No need to go up the tree any more, they are still
-                            // alive.
+                            // alive or still hold living descendants.
                             break;
                         }
                         childNode = parentNode;
