@@ -3,12 +3,12 @@ using System;
 namespace Obrotro.Euem.Sems.Library
 {
 	internal interface IPluginLoader : IDisposable {
-		/// <summary orig="true">
+		/// <summary>
 		/// Locate and load all the known SEMS plugins on this machine.
 		/// </summary>
 		UInt32 LoadAllPlugins();
 
-		/// <summary orig="true">
+		/// <summary>
 		/// If there are any plugins loaded through LoadAllPlugins, unload them all.
 		/// </summary>
 		void UnloadAllPlugins();

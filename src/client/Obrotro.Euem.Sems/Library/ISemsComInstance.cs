@@ -1,12 +1,12 @@
 namespace Obrotro.Euem.Sems.Library {
     internal interface ISemsComInstance
     {
-        /// <summary orig="true">
+        /// <summary>
         /// Called when the SEMS COM instance should start running.
         /// </summary>
         void Initialize();
 
-        /// <summary orig="true">
+        /// <summary>
         /// Called when the SEMS COM instance has been disposed.
         /// </summary>
         void Terminate();

@@ -10,7 +10,7 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
         internal readonly string MethodName;
         internal readonly object[] Args;
 
-        /// <summary orig="true">
+        /// <summary>
         /// Constructor for the MethodCallInfo class.
         /// </summary>
         internal MethodCallInfo(object obj, string name, object[] args)

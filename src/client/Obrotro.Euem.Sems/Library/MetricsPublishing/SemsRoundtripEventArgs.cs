@@ -59,7 +59,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 
         private static readonly string[] paramNameLookup = new string[] {firstDrawRoundTripDurationParamName, euemTriggerRoundTripDurationParamName, frameCutRoundTripDurationParamName, frameSendRoundTripDurationParamName, wdTriggerRoundTripDurationParamName}; 
 
-        /// <summary orig="true">
+        /// <summary>
         ///  Creates a new instance of the <see cref="SemsRoundtripEventArgs" /> object.
         /// </summary>
 	    /// <param name="timestamp">The timestamp at which the metrics became available.</param> 
@@ -105,7 +105,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// The amount of time it took to send the frame over the network in non-RDP-only scenarios, in milliseconds.
 		/// </summary>
         public int RoundtripTimeInMS {
@@ -114,7 +114,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Kept for backwards compatibility; currently unused.
 		/// </summary>
 		public int NetworkLatencyInMS {
@@ -123,7 +123,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Kept for backwards compatibility; currently unused.
 		/// </summary>
 		public uint OutputBandwidthUsed {
@@ -132,7 +132,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Kept for backwards compatibility; currently unused.
 		/// </summary>
 		public uint InputBandwidthUsed {
@@ -141,7 +141,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Kept for backwards compatibility; currently unused.
 		/// </summary>
 		public uint OutputBandwidthAvailable {
@@ -150,7 +150,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Kept for backwards compatibility; currently unused.
 		/// </summary>
 		public uint InputBandwidthAvailable {
@@ -159,7 +159,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-        /// <summary orig="true">
+        /// <summary>
         /// Amount of time it took for the first frame after the 'start' frame to be drawn, in milliseconds. 
         /// It is null if the WDTrigger element does not exist, or if it is <c>-1</c> (that is, <c>RoundtripUnavailable</c>).
         /// </summary>
@@ -173,7 +173,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Amount of time it took the EUEM Trigger to be executed 
         /// after the frame is captured by Windows Direct (in milliseconds). 
         /// It is null if the WDTrigger element does not exist, or if it is <c>-1</c> (that is, <c>RoundtripUnavailable</c>).
@@ -188,7 +188,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Amount of time it took the Windows Direct Trigger to be executed 
         /// after the frame is captured by the client GFX (in milliseconds). 
         /// It is null if the WDTrigger element does not exist, or if it is <c>-1</c> (that is, <c>RoundtripUnavailable</c>).
@@ -203,7 +203,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Amount of time from server frame creation to Frame Cutting (in milliseconds). 
         /// It is null if the WDTrigger element does not exist, or if it is <c>-1</c> (that is, <c>RoundtripUnavailable</c>).
         /// </summary>
@@ -217,7 +217,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Amount of time from server frame creation to tranmission (in milliseconds). 
         /// It is null if the WDTrigger element does not exist, or if it is <c>-1</c> (that is, <c>RoundtripUnavailable</c>).
         /// </summary>

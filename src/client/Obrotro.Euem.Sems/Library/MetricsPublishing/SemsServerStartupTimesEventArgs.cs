@@ -22,7 +22,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
         private const string startTimeParamName = "startTime";
         private const string endTimeParamName = "endTime";
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Creates a new instance of the <see cref="SemsServerStartupTimesEventArgs" /> object with only the EUEM session ID.
 		/// </summary>
 	    /// <param name="session">The Obrotro EUEM session ID the metrics are for.</param>
@@ -50,7 +50,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			IsFrozen = true;
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the amount of time taken (in milliseconds) for the server to create the Windows Direct client GFX port to the beginning of creating the client connection to the client. 
 		/// Returns null if the server was not instrumented to collect this metric.
 		/// </summary>
@@ -68,7 +68,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 		}
 
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the total amount of time taken (in milliseconds) for the server to create the client connection to the client and receive a reply. 
 		/// Returns null if the server was not instrumented to collect this metric.
 		/// </summary>
@@ -85,7 +85,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the total amount of time taken (in milliseconds) to create the client connection but excluding the time taken to receive the reply from the client. 
 		/// Returns null if the server was not instrumented to collect this metric.
 		/// </summary>
@@ -102,7 +102,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the total amount of time taken (in milliseconds) for the server to create the client connection to the client and receive a reply, 
 		/// but excluding the time take to create the X11 connection to the XServer. 
 		/// This is only populated for XenApp for UNIX, XenDesktop for UNIX and XenDesktop for VDI-UNIX. 
@@ -123,7 +123,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the amount of time taken (in milliseconds) to load the client audio plug-in and establish an audio connection between the client and the server. 
 		/// This is only populated for XenApp for Windows and XenDesktop for Windows servers. 
 		/// Returns null if the server was not instrumented to collect this metric.
@@ -141,7 +141,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the amount of time taken (in milliseconds) for the client plug-in to be loaded on the client. 
 		/// This is only populated for XenApp for Windows and XenDesktop for Windows servers. 
 		/// Returns null if the server was not instrumented to collect this metric.
@@ -159,7 +159,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the amount of time taken (in milliseconds) for the license server to grant a Platform license to the client. Returns null if the server was not instrumented to collect this metric.
 		/// </summary>
 		public uint? Lsesd 
@@ -175,7 +175,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the amount of time taken (in milliseconds) for loading Dazzle Modules, that is, calling VdStartup with the Dazzle Modules Objects. 
 		/// If server was not instrumented to collect this metric null is returned.
 		/// </summary>
@@ -192,7 +192,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the amount of time taken (in milliseconds) to create the client HDX protocols connections. 
 		/// This is only populated for XenApp for Windows and XenDesktop for Windows servers. If server was not instrumented to collect this metric then null is returned.
 		/// </summary>
@@ -209,7 +209,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Gets the total amount of time taken (in milliseconds) for instantiating the client connection, which includes the time taken for loading of protection driver to load several Dazzle modules, create client connection (this calls the Windows Direct client GFX port), and to load the native client. 
 		/// Returns null if the server was not instrumented to collect this metric.
 		/// </summary>
@@ -226,7 +226,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			}
 		}
 
-        /// <summary orig="true">
+        /// <summary>
         /// Gets the time taken for start up of server. Could be a subset of actual server time.
         /// null if the server was not instrumented to collect this metric.
         /// </summary>
@@ -243,7 +243,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Gets the time taken for isntance creation of sems COM instances (after this creation session is not eligible for monitoring).
         /// null if the server was not instrumented to collect this metric.
         /// </summary>
@@ -260,7 +260,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-		/// <summary orig="true">
+		/// <summary>
         /// Add property as a nullable time duration
 		/// This will throw InvalidOperationException if this object instance has been frozen
 		/// </summary>
@@ -274,7 +274,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			AddParameter(name, value);
 		}
 
-		/// <summary orig="true">
+		/// <summary>
 		/// Return property as a nullable time duration
 		/// Returns null if the property is not present.
 		/// </summary>
@@ -288,7 +288,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
 			return null;
 		}
 
-        /// <summary orig="true">
+        /// <summary>
         /// Add property as a nullable DateTime
         /// This will throw InvalidOperationException if this object instance has been frozen
         /// </summary>
@@ -302,7 +302,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             AddParameter(name, value);
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Return property as a nullable DateTime
         /// Returns null if the property is not present.
         /// </summary>

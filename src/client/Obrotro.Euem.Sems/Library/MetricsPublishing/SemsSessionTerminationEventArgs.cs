@@ -6,7 +6,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
     [Serializable]
     internal class SemsSessionTerminationEventArgs : SemsMetricsPublishingEventArgs
     {
-        /// <summary orig="true">
+        /// <summary>
         /// Initializes a new instance of the SemsSessionTerminationEventArgs class.
         /// </summary>
 	    /// <param name="timestamp">The timestamp at which the termination became available.</param>

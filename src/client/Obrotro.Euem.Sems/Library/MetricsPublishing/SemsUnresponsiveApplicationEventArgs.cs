@@ -25,7 +25,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             ContinueBlocked = 2,
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Instantiate an unresponsive application event
         /// </summary>
         protected internal SemsUnresponsiveApplicationEventArgs(
@@ -44,7 +44,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             AddParameter(processPathsParamName, processPaths);
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Gets the window cookie of the blocked window.
         /// </summary>
         public int WindowCookie
@@ -55,7 +55,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Gets the unresponsive state of the blocked window.
         /// </summary>
         public UnresponsiveState State
@@ -66,7 +66,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Gets the window title of the blocked window.
         /// </summary>
         public string WindowTitle
@@ -77,7 +77,7 @@ namespace Obrotro.Euem.Sems.Library.MetricsPublishing
             }
         }
 
-        /// <summary orig="true">
+        /// <summary>
         /// Gets the path of the binary for the blocked window.
         /// </summary>
         public IList<string> ProcessPaths
