@@ -281,14 +281,14 @@ namespace Obrotro.Euem.Sems.Library
 
             Assembly pluginAssembly = Assembly.LoadFrom(assemblyFileName);
 
-            Boolean  plusginFound = false;
+            Boolean  pluginFound = false;
 
             // Iterate over the assembly types to find one that implements the IPlugin interface
             foreach (Type type in pluginAssembly.GetTypes())
             {
                 if (typeof(ISemsPublishPlugin).IsAssignableFrom(type))
                 {
-                    if (plusginFound)
+                    if (pluginFound)
                     {
                         trace.WriteLine(SemsTraceComponent.PluginManagement, SemsTraceMetric.NotMetricRelated,
                             "Secondary plugin {0} in the assembly for plugin '{1}'", type, plugin.name);
@@ -299,12 +299,12 @@ namespace Obrotro.Euem.Sems.Library
                         trace.WriteLine(SemsTraceComponent.PluginManagement, SemsTraceMetric.NotMetricRelated, "Creating {0} instance for plugin '{1}'", type, plugin.name);
                         plugin.pluginInstance = this.factory.CreatePluginInstance(type);
                         trace.WriteLine(SemsTraceComponent.PluginManagement, SemsTraceMetric.NotMetricRelated, "Plugin {0} loaded successfully", plugin.pluginInstance);
-                        plusginFound = true;
+                        pluginFound = true;
                     }
                 }
             }// END "Iterate over the assembly types to find one that implements the IPlugin interface"
 
-            if (plusginFound != true)
+            if (pluginFound != true)
             {
                 String exceptionMessage = String.Format(CultureInfo.CurrentCulture,
                     "The plugin assembly '{0}' did not contain a class that implements the IPlugin interface.",
