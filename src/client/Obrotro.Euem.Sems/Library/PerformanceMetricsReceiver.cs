@@ -317,7 +317,7 @@ namespace Obrotro.Euem.Sems.Library
             {
                 this.trace.WriteLine(SemsTraceComponent.Infrastructure, SemsTraceMetric.IcaRoundtrip,
                         "ICA RoundTrip check period value taken from registry or Pica configuration {0} is equal to the disable special value.",period);
-                period = 0;
+                period = PerformanceMetricsReceiver.IcaRoundTripCheckPeriodClientDisableValue;
             }
             else
             {
@@ -438,7 +438,7 @@ namespace Obrotro.Euem.Sems.Library
         {
             while (this.recentSmcSamples.Count > 0)
             {
-                PublishMetrics(-1, null);
+                PublishMetrics(SemsRoundtripEventArgs.RoundtripUnavailable, null);
             }
         }
 
@@ -476,7 +476,7 @@ namespace Obrotro.Euem.Sems.Library
                 {
                     //There is already a sample for this sequenceId - the client has probably timed out the previous measurement
                     //and reused the id - the previous result is lost.
-                    PublishMetrics(-1, null);
+                    PublishMetrics(SemsRoundtripEventArgs.RoundtripUnavailable, null);
                 }
             }
 
@@ -493,7 +493,7 @@ namespace Obrotro.Euem.Sems.Library
 
             while (this.recentSmcSamples.Count > 0 && this.recentSmcSamples.Peek().SequenceId < sequenceId)
             {
-                PublishMetrics(-1, null);
+                PublishMetrics(SemsRoundtripEventArgs.RoundtripUnavailable, null);
             }
             if (this.recentSmcSamples.Count == 0 || this.recentSmcSamples.Peek().SequenceId != sequenceId)
             {

@@ -13,7 +13,7 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
         public const string ThreadName = "Method Call Processing";
 
         public const string SemsProcessingQueueLengthLimitKeyName  = "SemsProcessingQueueLengthLimit";
-        public readonly uint QueueLengthLimit = 1000;
+        public readonly uint QueueLengthLimit = DefaultQueueLengthLimit;
         public const uint DefaultQueueLengthLimit  = 1000;
 
         private readonly Queue<MethodCallInfo> queueProcessing;
