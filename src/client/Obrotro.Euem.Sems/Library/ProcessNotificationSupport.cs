@@ -95,8 +95,7 @@ namespace Obrotro.Euem.Sems.Library
 
         public static UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
         public static int KEY_WOW64_64KEY = 0x100;
-            //KEY_READ
-        public static int ReadKey = 131097;
+        public static int KEY_READ = 131097;
 
         #endregion
 
@@ -181,12 +180,11 @@ namespace Obrotro.Euem.Sems.Library
         internal string GetPublishedApplicationName(UInt32 SessionID)
         {
             bool dataOk = true;
-            uint zero = 0;
             UIntPtr hKey = UIntPtr.Zero;
             string publishedApplicationName = null;
 
             string strKeyPath = @"Software\Obrotro\Ica\Session\" + SessionID.ToString() + @"\Connection";
-            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, strKeyPath, (int)zero, ReadKey | KEY_WOW64_64KEY, out hKey) != zero)
+            if (RegOpenKeyEx(HKEY_LOCAL_MACHINE, strKeyPath, 0, KEY_READ | KEY_WOW64_64KEY, out hKey) != 0)
             {
                 dataOk = false;
             }
@@ -196,7 +194,7 @@ namespace Obrotro.Euem.Sems.Library
                 uint lpcbData = 0; // buffer size
                 uint lpType; // type of data in the registry value (unused)
                 System.Text.StringBuilder lpData = null; // value to retrieve: data buffer
-                if (RegQueryValueEx(hKey, "PublishedName", 0, out lpType, lpData, ref lpcbData) != zero || lpcbData == 0)
+                if (RegQueryValueEx(hKey, "PublishedName", 0, out lpType, lpData, ref lpcbData) != 0 || lpcbData == 0)
                 {
                     dataOk = false;
                 }
@@ -204,7 +202,7 @@ namespace Obrotro.Euem.Sems.Library
                 if (dataOk == true)
                 {
                     lpData = new System.Text.StringBuilder((int)lpcbData);
-                    if (RegQueryValueEx(hKey, "PublishedName", 0, out lpType, lpData, ref lpcbData) == zero)
+                    if (RegQueryValueEx(hKey, "PublishedName", 0, out lpType, lpData, ref lpcbData) == 0)
                     {
                         publishedApplicationName = lpData.ToString();
                         this.trace.WriteLine(SemsTraceComponent.ProcessNotification, SemsTraceMetric.NotMetricRelated, publishedApplicationName);
