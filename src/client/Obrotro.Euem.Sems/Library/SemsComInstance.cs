@@ -264,7 +264,7 @@ namespace Obrotro.Euem.Sems.Library
                         // for the very first (i.e. non-reconnect) connection there is no old state (so info.serverStartupMetricsReceiver == null)
                         // and the new session in startup.real will have the correct session id, so
                         // in the case there is nothing to do
-                        if ((sessionId != (long)startup.real.SessionId) && info.serverStartupMetricsReceiver != null)
+                        if ((sessionId != startup.real.SessionId) && info.serverStartupMetricsReceiver != null)
                         {
                             this.factory.CreateISemsTrace().WriteLine(SemsTraceComponent.ComInterface, SemsTraceMetric.Startup, "Copying startup results");
                             info.serverStartupMetricsReceiver.CopyData(startup.real, sessionIdInt);

@@ -109,7 +109,7 @@ namespace Obrotro.Euem.Sems.Library
 		public IPerformanceMetrics CreatePerformanceMetrics(uint sessionId, string semsSessionId, ISemsPerformanceCallback callback, ISessionActivityActivation sessionActivity, IProcessNotificationSupport processNotification)
 		{
 			// encapsulate the performance metrics COM object
-			PerformanceMetricsReceiver r = (new PerformanceMetricsReceiver(this, sessionId, semsSessionId, callback, sessionActivity, processNotification));
+			PerformanceMetricsReceiver r = new PerformanceMetricsReceiver(this, sessionId, semsSessionId, callback, sessionActivity, processNotification);
 
 
 			// put it behind a queue that will serialize method calls from COM into single threaded behaviour
@@ -124,7 +124,7 @@ namespace Obrotro.Euem.Sems.Library
         public ISessionStatus CreateSessionStatus(uint sessionId, string semsSessionId, ISemsUserNameProvider userNameProvider, ISessionActivityActivation sessionActivity, IProcessNotificationSupport processNotification)
         {
             // encapsulate the session status COM object
-            SessionStatusReceiver r = (new SessionStatusReceiver(semsSessionId, this, this.publisher, this.timestampSource, sessionActivity, userNameProvider, processNotification));
+            SessionStatusReceiver r = new SessionStatusReceiver(semsSessionId, this, this.publisher, this.timestampSource, sessionActivity, userNameProvider, processNotification);
 
 
             // put it behind a queue that will serialize method calls from COM into single threaded behaviour
@@ -140,7 +140,7 @@ namespace Obrotro.Euem.Sems.Library
 		public IClientStartupMetrics CreateClientStartupMetrics(string semsSessionId)
 		{
 			// encapsulate the client startup times COM object
-			ClientStartupTimesReceiver r = (new ClientStartupTimesReceiver(this, this.publisher, this.timestampSource, semsSessionId));
+			ClientStartupTimesReceiver r = new ClientStartupTimesReceiver(this, this.publisher, this.timestampSource, semsSessionId);
 
 			// put it behind a queue that will serialize method calls from COM into single threaded behaviour
 			RedirectMethodCallsThroughProcessingQueue<ClientStartupTimesReceiver> q = new RedirectMethodCallsThroughProcessingQueue<ClientStartupTimesReceiver>
@@ -220,8 +220,7 @@ namespace Obrotro.Euem.Sems.Library
 
         public ISemsPublishPlugin CreatePluginInstance(Type pluginClass)
         {
-            ISemsPublishPlugin plugin = (ISemsPublishPlugin)Activator.CreateInstance(pluginClass);
-            return plugin;
+            return (ISemsPublishPlugin)Activator.CreateInstance(pluginClass);
         }
 
         public ISemsRegistryAccessor RegistryAccess
@@ -236,8 +235,7 @@ namespace Obrotro.Euem.Sems.Library
 
         public ISmcSession CreateSmcSession(uint sessionId)
         {
-            ISmcSession result = smcProvider.GetSmcSession(sessionId);
-            return result;
+            return smcProvider.GetSmcSession(sessionId);
         }
 
         public ITimestampSource TimestampSource

@@ -43,7 +43,7 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
         [SecurityPermission(SecurityAction.LinkDemand, Flags=SecurityPermissionFlag.Infrastructure)]        
         public override IMessage Invoke(IMessage msg) {
             var mci = (IMethodCallMessage)msg;
-            var result = null as Object;
+            Object result = null;
 
             var methodDeclaringType = mci.MethodBase.DeclaringType;
             var methodQueuable = (methodDeclaringType == queueType) || Array.IndexOf(typeof(T).GetInterfaceMap(queueType).TargetMethods, mci.MethodBase) >= 0;
