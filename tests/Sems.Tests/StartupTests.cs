@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Threading;
 using Obrotro.Euem.Sems.ComLibrary;
 using Obrotro.Euem.Sems.Library;
 using Obrotro.Euem.Sems.Library.MetricsPublishing;
@@ -75,6 +76,8 @@ namespace Obrotro.Euem.Sems.Tests
         {
             using (SemsHost host = SemsHost.Start())
             {
+                ManualResetEvent publishing = new ManualResetEvent(false), gate = new ManualResetEvent(false);
+                host.Factory.EventPublisher.Register<SemsServerStartupTimesEventArgs>(delegate { publishing.Set(); gate.WaitOne(5000); });
                 IServerStartupMetrics startup = SemsHost.Service.ServerStartupMetrics(1, "ICA-1");
                 ((ServerStartupTimesReceiver)startup).StartupTimesReconnectTimeoutMS = 1000;
                 foreach (int metric in new[] { END_CASD, END_COSD, END_PLSD, END_LSESD })
@@ -85,8 +88,17 @@ namespace Obrotro.Euem.Sems.Tests
                 host.Drain();
                 Assert.Empty(RecordingPlugin.Received<SemsServerStartupTimesEventArgs>());
 
-                SemsServerStartupTimesEventArgs e = RecordingPlugin.WaitFor<SemsServerStartupTimesEventArgs>();
-                Assert.Equal(new uint?[] { null, null, null, null, 100 }, new[] { e.Casd, e.Cosd, e.Plsd, e.Lsesd, e.Sssd });
+                // a metric that arrives while the held event is being published belongs to the next event
+                Assert.True(publishing.WaitOne(10000));
+                startup.RecordStartupMetric(PNCOSD, 9);
+                Thread.Sleep(200);
+                gate.Set();
+                startup.RecordStartupMetric(INIT_COMPLETE, 20000);
+                host.Drain();
+
+                SemsServerStartupTimesEventArgs[] events = RecordingPlugin.Received<SemsServerStartupTimesEventArgs>().ToArray();
+                Assert.Equal(new uint?[] { null, null, null, null, 100 }, new[] { events[0].Casd, events[0].Cosd, events[0].Plsd, events[0].Lsesd, events[0].Sssd });
+                Assert.Equal(new uint?[] { null, 9 }, events.Select(e => e.Pncosd));
             }
         }
 

@@ -108,17 +108,20 @@ namespace Obrotro.Euem.Sems.Library
         {
             trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
                             "ClientDisconnectionHandler: called for session {0}", SessionId);
-            if (reconnectionInProgress)
+            lock (this.storedEventLock)
             {
-                trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                "ClientDisconnectionHandler: discarding saved event due to reconnect status");
-                storedEvent = null;
-            }
-            reconnectionInProgress = false;
-            if (smcSession != null)
-            {
-                smcSession.Dispose();
-                smcSession = null;
+                if (reconnectionInProgress)
+                {
+                    trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                    "ClientDisconnectionHandler: discarding saved event due to reconnect status");
+                    storedEvent = null;
+                }
+                reconnectionInProgress = false;
+                if (smcSession != null)
+                {
+                    smcSession.Dispose();
+                    smcSession = null;
+                }
             }
         }
 
@@ -126,7 +129,10 @@ namespace Obrotro.Euem.Sems.Library
         {
             trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
                             "SessionReconnectedHandler: Startup collection notified that a heavyweight reconnection is occuring.");
-            reconnectionInProgress = true;
+            lock (this.storedEventLock)
+            {
+                reconnectionInProgress = true;
+            }
         }
 
         internal void SessionTerminatedHandler(Object sender, EventArgs e)
@@ -165,6 +171,10 @@ namespace Obrotro.Euem.Sems.Library
         // Storage containing startup measurements
         private SemsServerStartupTimesEventArgs storedEvent = null;
 
+        // Guards the stored measurements and the reconnect flag, which the delayed publishing thread,
+        // the session activity handlers and the metric calls all touch
+        private readonly object storedEventLock = new object();
+
 
         private SemsServerStartupTimesEventArgs startupTimesEvent
         {
@@ -180,17 +190,20 @@ namespace Obrotro.Euem.Sems.Library
 
         private void publishEvent()
         {
-            trace.WriteLine(SemsTraceComponent.MetricProcessing, SemsTraceMetric.Startup,
-                            "publishEvent: stored event = {0}, reconnection = {1}", storedEvent, reconnectionInProgress);
-            if ((storedEvent != null) && (!reconnectionInProgress))
+            lock (this.storedEventLock)
             {
-                // Having all this info, make sure the event has a timestamp.
-                // Now time-stamp this event and send it to the SMF
-                storedEvent.Timestamp = timestampSource.Timestamp;
+                trace.WriteLine(SemsTraceComponent.MetricProcessing, SemsTraceMetric.Startup,
+                                "publishEvent: stored event = {0}, reconnection = {1}", storedEvent, reconnectionInProgress);
+                if ((storedEvent != null) && (!reconnectionInProgress))
+                {
+                    // Having all this info, make sure the event has a timestamp.
+                    // Now time-stamp this event and send it to the SMF
+                    storedEvent.Timestamp = timestampSource.Timestamp;
 
-                publisher.Publish(this, storedEvent);
+                    publisher.Publish(this, storedEvent);
+                }
+                storedEvent = null;
             }
-            storedEvent = null;
         }
 
         // Manage ongoing launches, the entries are indexed by cookies
@@ -281,222 +294,225 @@ namespace Obrotro.Euem.Sems.Library
                           "ServerStartup: Session {0}, winstation {1}, received {2} for {3}",
                           sessionId, winstationName, metricValue, id);
 
-            switch (id)
+            lock (this.storedEventLock)
             {
-                case ServerStartupMetric.END_SCSD:
-                    if (ProductInformation.Product != ProductType.XenDesktop)
-                    {
-                        if (smcSession == null)
+                switch (id)
+                {
+                    case ServerStartupMetric.END_SCSD:
+                        if (ProductInformation.Product != ProductType.XenDesktop)
                         {
-                            smcSession = factory.CreateSmcSession(sessionId);
+                            if (smcSession == null)
+                            {
+                                smcSession = factory.CreateSmcSession(sessionId);
+                            }
+                            connectTime = smcSession.ConnectTime;
                         }
-                        connectTime = smcSession.ConnectTime;
-                    }
 
-                    storedEndScsd = metricValue;
+                        storedEndScsd = metricValue;
 
-                    break;
-                case ServerStartupMetric.COSD:
-                    storedCosd = metricValue;
-                    storedStartCosd = null;
-                    break;
-                case ServerStartupMetric.START_COSD:
-                    storedCosd = null;
-                    storedStartCosd = metricValue;
-                    break;
-                case ServerStartupMetric.END_COSD:
-                    if (storedStartCosd != null)
-                    {
-                        storedCosd = metricValue - storedStartCosd;
-                        if (storedCasd != null)
+                        break;
+                    case ServerStartupMetric.COSD:
+                        storedCosd = metricValue;
+                        storedStartCosd = null;
+                        break;
+                    case ServerStartupMetric.START_COSD:
+                        storedCosd = null;
+                        storedStartCosd = metricValue;
+                        break;
+                    case ServerStartupMetric.END_COSD:
+                        if (storedStartCosd != null)
                         {
-                            storedCosd = storedCosd - storedCasd;
+                            storedCosd = metricValue - storedStartCosd;
+                            if (storedCasd != null)
+                            {
+                                storedCosd = storedCosd - storedCasd;
+                            }
+                            else
+                            {
+                                trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                                "Couldn't report CASD because it is null. Reported COSD may be invalid.");
+                            }
                         }
                         else
                         {
                             trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                            "Couldn't report CASD because it is null. Reported COSD may be invalid.");
+                                            "Received END_COSD with no corresponding START_COSD");
                         }
-                    }
-                    else
-                    {
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "Received END_COSD with no corresponding START_COSD");
-                    }
-                    break;
+                        break;
 
-                case ServerStartupMetric.PNCOSD:
-                    // Append or update a PNCOSD metric
-                    startupTimesEvent.Pncosd = metricValue;
-                    break;
+                    case ServerStartupMetric.PNCOSD:
+                        // Append or update a PNCOSD metric
+                        startupTimesEvent.Pncosd = metricValue;
+                        break;
 
-                case ServerStartupMetric.CONSD:
-                    startupTimesEvent.Consd = metricValue;
-                    break;
+                    case ServerStartupMetric.CONSD:
+                        startupTimesEvent.Consd = metricValue;
+                        break;
 
-                case ServerStartupMetric.CASD:
-                    if ((WinVer > 5) && (ProductInformation.Product == ProductType.XenApp))
-                    {
-                        // Windows 2008 supports multiple CASD metrics possible because of multiple CMD lines and/or concatenated CMD lines like userinit.
-                        // Thus we need to combine those into one CASD metric based on the product only.
-
-                        if (storedCasd == null)
+                    case ServerStartupMetric.CASD:
+                        if ((WinVer > 5) && (ProductInformation.Product == ProductType.XenApp))
                         {
-                            storedCasd = 0;
+                            // Windows 2008 supports multiple CASD metrics possible because of multiple CMD lines and/or concatenated CMD lines like userinit.
+                            // Thus we need to combine those into one CASD metric based on the product only.
+
+                            if (storedCasd == null)
+                            {
+                                storedCasd = 0;
+                            }
+                            storedCasd = storedCasd + metricValue;
                         }
-                        storedCasd = storedCasd + metricValue;
-                    }
-                    else
-                    {
-                        // There are no reasons why there would be more than one CASD in XenDesktop windows 7 so far.
-                        storedCasd = metricValue;
-                    }
-                    break;
-                case ServerStartupMetric.START_CASD:
-                    storedStartCasd = metricValue;
-                    break;
+                        else
+                        {
+                            // There are no reasons why there would be more than one CASD in XenDesktop windows 7 so far.
+                            storedCasd = metricValue;
+                        }
+                        break;
+                    case ServerStartupMetric.START_CASD:
+                        storedStartCasd = metricValue;
+                        break;
 
-                case ServerStartupMetric.END_CASD:
-                    if (storedStartCasd != null)
-                    {
-                        storedCasd = metricValue - storedStartCasd;
-                    }
-                    else
-                    {
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "Received END_CASD with no corresponding START_CASD");
-                    }
-                    break;
+                    case ServerStartupMetric.END_CASD:
+                        if (storedStartCasd != null)
+                        {
+                            storedCasd = metricValue - storedStartCasd;
+                        }
+                        else
+                        {
+                            trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                            "Received END_CASD with no corresponding START_CASD");
+                        }
+                        break;
 
-                case ServerStartupMetric.PLSD:
-                    startupTimesEvent.Plsd = metricValue;
-                    storedPlsd = null;
-                    break;
-
-                case ServerStartupMetric.START_PLSD:
-                    storedPlsd = metricValue;
-                    break;
-
-                case ServerStartupMetric.END_PLSD:
-                    if (storedPlsd != null)
-                    {
-                        startupTimesEvent.Plsd = metricValue - storedPlsd;
+                    case ServerStartupMetric.PLSD:
+                        startupTimesEvent.Plsd = metricValue;
                         storedPlsd = null;
+                        break;
 
-                    }
-                    else
-                    {
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "Received END_PLSD with no corresponding START_PLSD");
-                    }
-                    break;
+                    case ServerStartupMetric.START_PLSD:
+                        storedPlsd = metricValue;
+                        break;
 
-                case ServerStartupMetric.START_LSESD:
-                    storedLsesd = metricValue;
-                    break;
-
-                case ServerStartupMetric.END_LSESD:
-                    if (storedLsesd != null)
-                    {
-                        startupTimesEvent.Lsesd = metricValue - storedLsesd;
-                        storedLsesd = null;
-                    }
-                    else
-                    {
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "Received END_LSESD with no corresponding START_LSESD");
-                    }
-                    break;
-
-                case ServerStartupMetric.DMSD:
-                    startupTimesEvent.Dmsd = metricValue;
-                    break;
-
-                case ServerStartupMetric.PCSD:
-                    startupTimesEvent.Pcsd = metricValue;
-                    break;
-
-                case ServerStartupMetric.INIT_COMPLETE:
-                    if (ProductInformation.Product == ProductType.XenDesktop)
-                    {
-                        if (smcSession == null)
+                    case ServerStartupMetric.END_PLSD:
+                        if (storedPlsd != null)
                         {
-                            smcSession = factory.CreateSmcSession(sessionId);
+                            startupTimesEvent.Plsd = metricValue - storedPlsd;
+                            storedPlsd = null;
+
                         }
-                        connectTime = smcSession.ConnectTime;
-                    }
+                        else
+                        {
+                            trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                            "Received END_PLSD with no corresponding START_PLSD");
+                        }
+                        break;
 
-                    if (storedCasd != null)
-                    {
-                        startupTimesEvent.Casd = storedCasd;
-                        storedCasd = null;
-                    }
-                    else
-                    {
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "No calculated value of CASD is present");
-                    }
-                    storedStartCasd = null;
+                    case ServerStartupMetric.START_LSESD:
+                        storedLsesd = metricValue;
+                        break;
 
-                    if (storedCosd != null)
-                    {
-                        startupTimesEvent.Cosd = storedCosd;
-                        storedCosd = null;
-                    }
-                    else
-                    {
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "No calculated value of COSD is present");
-                    }
+                    case ServerStartupMetric.END_LSESD:
+                        if (storedLsesd != null)
+                        {
+                            startupTimesEvent.Lsesd = metricValue - storedLsesd;
+                            storedLsesd = null;
+                        }
+                        else
+                        {
+                            trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                            "Received END_LSESD with no corresponding START_LSESD");
+                        }
+                        break;
 
-                    storedStartCosd = null;
+                    case ServerStartupMetric.DMSD:
+                        startupTimesEvent.Dmsd = metricValue;
+                        break;
 
-                    if (storedEndScsd != null)
-                    {
-                        startupTimesEvent.Scsd = storedEndScsd - connectTime;
-                        startupTimesEvent.StartTime = timestampSource.TimestampFor(connectTime);
-                        storedEndScsd = null;
-                    }
-                    else
-                    {
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "No calculated value of SCSD is present");
-                    }
+                    case ServerStartupMetric.PCSD:
+                        startupTimesEvent.Pcsd = metricValue;
+                        break;
+
+                    case ServerStartupMetric.INIT_COMPLETE:
+                        if (ProductInformation.Product == ProductType.XenDesktop)
+                        {
+                            if (smcSession == null)
+                            {
+                                smcSession = factory.CreateSmcSession(sessionId);
+                            }
+                            connectTime = smcSession.ConnectTime;
+                        }
+
+                        if (storedCasd != null)
+                        {
+                            startupTimesEvent.Casd = storedCasd;
+                            storedCasd = null;
+                        }
+                        else
+                        {
+                            trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                            "No calculated value of CASD is present");
+                        }
+                        storedStartCasd = null;
+
+                        if (storedCosd != null)
+                        {
+                            startupTimesEvent.Cosd = storedCosd;
+                            storedCosd = null;
+                        }
+                        else
+                        {
+                            trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                            "No calculated value of COSD is present");
+                        }
+
+                        storedStartCosd = null;
+
+                        if (storedEndScsd != null)
+                        {
+                            startupTimesEvent.Scsd = storedEndScsd - connectTime;
+                            startupTimesEvent.StartTime = timestampSource.TimestampFor(connectTime);
+                            storedEndScsd = null;
+                        }
+                        else
+                        {
+                            trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                            "No calculated value of SCSD is present");
+                        }
 
 
-                    startupTimesEvent.Sssd = metricValue - connectTime;
-                    startupTimesEvent.EndTime = timestampSource.TimestampFor(metricValue);
+                        startupTimesEvent.Sssd = metricValue - connectTime;
+                        startupTimesEvent.EndTime = timestampSource.TimestampFor(metricValue);
 
-                    // The server is painting up for a very brief period after creation. Wish to delay the client
-                    // startup event reporting, to see if the session is going to be reconnected. 
-                    // Starts a timer and launches another thread when it
-                    // has expired (publishes the event and waits for the results if it reconnects,
-                    // or publishes it straight away if it doesn't). Note that when a user reconnects,
-                    // our receiver objects are re-used for multiple sessions. This complicates
-                    // the startup sequence.
-                    if (startupTimesEvent.Sssd.Value < minServerStartupMS)
-                    {
-                        uint delayInMs = minServerStartupMS - startupTimesEvent.Sssd.Value;
-                        trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
-                                        "Delaying publishing of server startup event for {0}ms in case reconnecting", delayInMs);
-                        ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep((int)delayInMs); publishEvent(); });
-                    }
-                    else
-                    {
-                        publishEvent();
-                    }
-                    break;
+                        // The server is painting up for a very brief period after creation. Wish to delay the client
+                        // startup event reporting, to see if the session is going to be reconnected. 
+                        // Starts a timer and launches another thread when it
+                        // has expired (publishes the event and waits for the results if it reconnects,
+                        // or publishes it straight away if it doesn't). Note that when a user reconnects,
+                        // our receiver objects are re-used for multiple sessions. This complicates
+                        // the startup sequence.
+                        if (startupTimesEvent.Sssd.Value < minServerStartupMS)
+                        {
+                            uint delayInMs = minServerStartupMS - startupTimesEvent.Sssd.Value;
+                            trace.WriteLine(SemsTraceComponent.MetricCollation, SemsTraceMetric.Startup,
+                                            "Delaying publishing of server startup event for {0}ms in case reconnecting", delayInMs);
+                            ThreadPool.QueueUserWorkItem(delegate { Thread.Sleep((int)delayInMs); publishEvent(); });
+                        }
+                        else
+                        {
+                            publishEvent();
+                        }
+                        break;
 
-                case ServerStartupMetric.LAUNCH_REQUEST_TIME:
-                    // We might get launch request times arbitrarily before we ever get a callback.
-                    // Don't want to create a callback for a fake cookie, so just store the time and
-                    // consume it when we do get a launch notification.
+                    case ServerStartupMetric.LAUNCH_REQUEST_TIME:
+                        // We might get launch request times arbitrarily before we ever get a callback.
+                        // Don't want to create a callback for a fake cookie, so just store the time and
+                        // consume it when we do get a launch notification.
 
-                    storedLaunchRequestTimes.Enqueue(metricValue);
-                    break;
+                        storedLaunchRequestTimes.Enqueue(metricValue);
+                        break;
 
-                default:
-                    throw new ArgumentOutOfRangeException("metricId", metricId, "Valid range: ServerStartupMetric");
+                    default:
+                        throw new ArgumentOutOfRangeException("metricId", metricId, "Valid range: ServerStartupMetric");
+                }
             }
         }
 
@@ -666,24 +682,28 @@ namespace Obrotro.Euem.Sems.Library
             // Copy the performance a la copy constructor
             ServerStartupTimesReceiver copy = copyFrom as ServerStartupTimesReceiver;
 
-            storedEvent = new SemsServerStartupTimesEventArgs(sessionId, semsSessionId);
-            connectTime = copy.connectTime;
-            if (copy.storedEvent == null)
+            lock (this.storedEventLock)
+            lock (copy.storedEventLock)
             {
-                trace.WriteLine(SemsTraceComponent.ComInterface, SemsTraceMetric.Startup,
-                                "Creating new StartupTimesEvent instance");
-                copy.storedEvent = copy.startupTimesEvent;
+                storedEvent = new SemsServerStartupTimesEventArgs(sessionId, semsSessionId);
+                connectTime = copy.connectTime;
+                if (copy.storedEvent == null)
+                {
+                    trace.WriteLine(SemsTraceComponent.ComInterface, SemsTraceMetric.Startup,
+                                    "Creating new StartupTimesEvent instance");
+                    copy.storedEvent = copy.startupTimesEvent;
+                }
+                storedEvent.Pncosd = copy.storedEvent.Pncosd;
+                storedEvent.Consd = copy.storedEvent.Consd;
+                storedCosd = copy.storedCosd;
+                storedStartCosd = copy.storedStartCosd;
+                storedCasd = copy.storedCasd;
+                storedStartCasd = copy.storedStartCasd;
+                storedEndScsd = copy.storedEndScsd;
+                storedLsesd = null;
+                storedPlsd = null;
+                this.sessionId = sessionId;
             }
-            storedEvent.Pncosd = copy.storedEvent.Pncosd;
-            storedEvent.Consd = copy.storedEvent.Consd;
-            storedCosd = copy.storedCosd;
-            storedStartCosd = copy.storedStartCosd;
-            storedCasd = copy.storedCasd;
-            storedStartCasd = copy.storedStartCasd;
-            storedEndScsd = copy.storedEndScsd;
-            storedLsesd = null;
-            storedPlsd = null;
-            this.sessionId = sessionId;
         }
 
         //
