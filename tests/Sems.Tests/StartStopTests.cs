@@ -23,11 +23,15 @@ namespace Obrotro.Euem.Sems.Tests
         {
             SemsHost.Reset();
             SemsHost.SetValue(SemsHost.PluginsKey + @"\Missing", "AssemblyFile", "/nonexistent/Missing.dll");
+            // Mono lists this folder as a subkey, but opens subkeys by their lower-case name only
+            string unopenable = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") + "/LocalMachine/software/obrotro/euem/plugins/Unopenable";
+            Directory.CreateDirectory(unopenable);
 
             using (SemsHost host = new SemsHost())
             {
+                Directory.Delete(unopenable);
                 Assert.True(host.Started);
-                Assert.Equal(new[] { LogId.PluginLoaderFailed, LogId.SemsStartedSuccessfully }, SemsHost.Logged());
+                Assert.Equal(new[] { LogId.PluginLoaderFailed, LogId.PluginLoaderFailed, LogId.SemsStartedSuccessfully }, SemsHost.Logged());
                 Assert.NotNull(RecordingPlugin.Setting);
                 Assert.IsAssignableFrom<ISemsService>(SemsHost.Service);
                 Assert.True(EventWaitHandle.OpenExisting(SemsController.RunningEventName).WaitOne(0));

@@ -163,7 +163,11 @@ namespace Obrotro.Euem.Sems.Library
             // dispose and remove any plugins that failed to load
             foreach (PluginRecord pluginRecord in pluginsToRemove)
             {
-                pluginRecord.configAccessor.Dispose();
+                // the accessor is missing when the plugin's subkey could not be opened
+                if (pluginRecord.configAccessor != null)
+                {
+                    pluginRecord.configAccessor.Dispose();
+                }
                 this.plugins.Remove(pluginRecord);
             }
 
