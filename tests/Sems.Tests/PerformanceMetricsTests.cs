@@ -91,7 +91,7 @@ namespace Obrotro.Euem.Sems.Tests
         [Fact]
         public void UnresponsiveCheckAndLaunchTimeLimitComeFromTheRegistryWithinTheirBounds()
         {
-            var cases = new (int? value, uint unresponsive, uint launch)[] { (null, 0u, 600u), (0, uint.MaxValue, 600u), (3601, uint.MaxValue, 600u), (60, 60u, 60u), (-1, 0u, 0u) };
+            var cases = new (int? value, uint unresponsive, uint launch)[] { (null, 0u, 600u), (0, 0u, 600u), (3601, 0u, 600u), (60, 60u, 60u), (-1, 0u, 0u) };
             foreach (var c in cases)
             {
                 SemsHost.Reset();

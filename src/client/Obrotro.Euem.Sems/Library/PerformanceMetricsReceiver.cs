@@ -268,6 +268,11 @@ namespace Obrotro.Euem.Sems.Library
                             period, PerformanceMetricsReceiver.UnresponsiveApplicationCheckPeriodLowestValueInSeconds,
                             PerformanceMetricsReceiver.UnresponsiveApplicationCheckPeriodHighestValueInSeconds, PerformanceMetricsReceiver.UnresponsiveApplicationCheckPeriodDefaultValueInSeconds);
                     period = PerformanceMetricsReceiver.UnresponsiveApplicationCheckPeriodDefaultValueInSeconds;
+                    // the default is the disable special value, which the client knows as its own disable value
+                    if (period == PerformanceMetricsReceiver.UnresponsiveApplicationCheckPeriodDisableValue)
+                    {
+                        period = PerformanceMetricsReceiver.UnresponsiveApplicationCheckPeriodClientDisableValue;
+                    }
                 }
                 else
                 {
