@@ -247,10 +247,15 @@ namespace Obrotro.Euem.Sems.Library
                 // the actual work
                 this.disposed = true;
 
-                // normally we should still have been stopped before being disposed but just in case we've not been...
-                this.InternalStop(true);
-
-                InternalDispose();
+                try
+                {
+                    // normally we should still have been stopped before being disposed but just in case we've not been...
+                    this.InternalStop(true);
+                }
+                finally
+                {
+                    InternalDispose();
+                }
             }
         }
 
