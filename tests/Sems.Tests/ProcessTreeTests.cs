@@ -40,13 +40,21 @@ namespace Obrotro.Euem.Sems.Tests
                 tree.RegisterForNewChildProcessNotification(40, 11, handler);
                 tree.AddProcess(15, 14, "sibling's child");
 
+                tree.AddProcess(21, 0, "outer launch");
+                tree.AddProcess(22, 21, "inner launch");
+                tree.RegisterForNewChildProcessNotification(50, 21, handler);
+                tree.RegisterForNewChildProcessNotification(60, 22, handler);
+                tree.DeregisterForAllNewChildProcessNotification(50);
+                tree.AddProcess(23, 22, "inner launch's child");
+
                 tree.FutureRegistrationTimeoutMs = 0;
                 tree.RegisterForNewChildProcessNotification(30, 7, handler);
                 Thread.Sleep(20);
                 tree.AddProcess(7, 0, "too late");
                 tree.AddProcess(8, 7, "too late's child");
 
-                Assert.Equal(new[] { Tuple.Create(10u, 2u), Tuple.Create(10u, 3u), Tuple.Create(20u, 6u), Tuple.Create(40u, 14u), Tuple.Create(40u, 15u) }, notified);
+                Assert.Equal(new[] { Tuple.Create(10u, 2u), Tuple.Create(10u, 3u), Tuple.Create(20u, 6u), Tuple.Create(40u, 14u), Tuple.Create(40u, 15u),
+                    Tuple.Create(50u, 22u), Tuple.Create(60u, 23u) }, notified);
             }
         }
 

@@ -241,11 +241,21 @@ namespace Obrotro.Euem.Sems.Library
                 ProcessTreeNode subtree = this.launchSubtrees[cookie];
                 this.launchSubtrees.Remove(cookie);
 
+                // only the subtree's own node holds this cookie's handler; nodes below it may hold other registrations'
+                subtree.newChildEvent = null;
                 subtree.VisitAllChildren(delegate(ProcessTreeNode childNode)
                 {
-                    childNode.newChildEvent = null;
                     childNode.toBeNotified = false;
                 } );
+
+                // the registrations that remain keep marking their own subtrees, wherever they overlap with this one
+                foreach (ProcessTreeNode remaining in this.launchSubtrees.Values)
+                {
+                    remaining.VisitAllChildren(delegate(ProcessTreeNode childNode)
+                    {
+                        childNode.toBeNotified = true;
+                    } );
+                }
             }
         }
   
