@@ -44,6 +44,7 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
         public override IMessage Invoke(IMessage msg) {
             var mci = (IMethodCallMessage)msg;
             Object result = null;
+            var args = mci.Args;
 
             var methodDeclaringType = mci.MethodBase.DeclaringType;
             var methodQueuable = (methodDeclaringType == queueType) || Array.IndexOf(typeof(T).GetInterfaceMap(queueType).TargetMethods, mci.MethodBase) >= 0;
@@ -77,7 +78,7 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
                 
                 try
                 {
-                    result = mci.MethodBase.Invoke(real, mci.Args);
+                    result = mci.MethodBase.Invoke(real, args);
                 } 
                 catch (TargetInvocationException tie) {
                     trace.WriteLine(
@@ -88,7 +89,8 @@ namespace Obrotro.Euem.Sems.Library.MethodCallProcessing
                 }
             }
  
-            return new ReturnMessage (result, null, 0, null, mci);
+            // hand back the arguments too, so that a direct call's ref and out parameters reach the caller
+            return new ReturnMessage (result, args, args.Length, null, mci);
         }
     }
 }
